@@ -1987,8 +1987,11 @@ namespace obravia.heddaDomainCleansing
                     }
                 }
 
-                // If we are failing the lineage check, fix it
+                // If we are failing the lineage check, or an output lags its OutputTo setting, fix it
                 if (!(
+                        _isErrorOutputPresent == Convert.ToBoolean(base.ComponentMetaData.CustomPropertyCollection["OutputToError"].Value) &&
+                        _isInvalidOutputPresent == Convert.ToBoolean(base.ComponentMetaData.CustomPropertyCollection["OutputToInvalid"].Value) &&
+                        _isNewOutputPresent == Convert.ToBoolean(base.ComponentMetaData.CustomPropertyCollection["OutputToNew"].Value) &&
                         (!_isErrorOutputPresent || errorColumnCount == outputColumnCount) &&
                         (!_isInvalidOutputPresent || invalidColumnCount == outputColumnCount) &&
                         (!_isNewOutputPresent || newColumnCount == outputColumnCount) &&
