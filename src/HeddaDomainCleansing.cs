@@ -1021,6 +1021,7 @@ namespace obravia.heddaDomainCleansing
             string errorText,
             int startIdx,
             int stopIdx,
+            List<OutputColumnModel> compositeDomainOutputColumns,
             List<OutputColumnModel> compositeDomainInnerDomainsOutputColumns,
             List<KeyValuePair<int, string>> innerDomains,
             List<DomainValuePair> cdRowInnerValuePairs
@@ -1047,10 +1048,10 @@ namespace obravia.heddaDomainCleansing
                     DataRow tableRow = this.tmpBufferTable.Rows[k]; // Table is filled for composite domains only with filled columns
                     foreach (DataColumn dtCol in tmpBufferTable.Columns)
                     {
-                        if (compositeDomainInnerDomainsOutputColumns.Select(a => a.OutputAlias).Contains(dtCol.ColumnName))
+                        if (compositeDomainOutputColumns.Select(a => a.OutputAlias).Contains(dtCol.ColumnName))
                         {
                             // Insert result of composite domains
-                            var columnOutput = compositeDomainInnerDomainsOutputColumns.Where(a => a.OutputAlias == dtCol.ColumnName).Select(a => a.Output).FirstOrDefault();
+                            var columnOutput = compositeDomainOutputColumns.Where(a => a.OutputAlias == dtCol.ColumnName).Select(a => a.Output).FirstOrDefault();
                             object setValue = new object();
                             switch (columnOutput)
                             {
@@ -1071,9 +1072,8 @@ namespace obravia.heddaDomainCleansing
                             tableRow[dtCol] = setValue != null ? setValue : DBNull.Value;
                         }
 
-                        // This block checks the same condition as the one above, so for inner
-                        // domain columns its per-domain result overwrites the composite-level
-                        // value.
+                        // The composite's own columns take the row's result above, and the member
+                        // domains' columns take each member's result here.
                         if (compositeDomainInnerDomainsOutputColumns.Select(a => a.OutputAlias).Contains(dtCol.ColumnName))
                         {
                             // Insert result of single domains and MERGE composite input
@@ -1339,6 +1339,7 @@ namespace obravia.heddaDomainCleansing
                                             errorText,
                                             startIndex,
                                             stopIndex - 1,
+                                            CompositeDomainOutputColumns,
                                             CompositeDomainInnerDomainsOutputColumns,
                                             innerDomains,
                                             cdRowInnerValuePairs

@@ -9,7 +9,7 @@ using static obravia.heddaDomainCleansing.Tests.CleansingServiceFixture;
 namespace obravia.heddaDomainCleansing.Tests
 {
     /// <summary>
-    /// Run time against the service replacement: J4, J5, J7 and J9.
+    /// Run time against the service replacement: J4, J5, J6, J7 and J9.
     /// </summary>
     [Collection("Service")]
     public class RunTimeTests
@@ -60,6 +60,22 @@ namespace obravia.heddaDomainCleansing.Tests
             var idOnly = _service.NewHost("Country|Country||false", "Country|ValidatedValueId|CountryId", ("OutputToNew", true)).Execute(rows);
             Assert.Equal(new[] { "Anna" }, Names(idOnly["Standard Output"]));
             Assert.Empty(idOnly["New Output"]);
+        }
+
+        [Fact]
+        public void CompositeRowsFillTheCompositeAndMemberColumnsAndUnlistedCombinationsAreInvalid()
+        {
+            var host = _service.NewHost(
+                "City|City|Address|true;Country|Country|Address|true",
+                "Address|IsValid|AddressValid;Address|OutputValue|Address;Country|OutputValue|CountryClean",
+                ("BatchSize", 2), ("OutputToInvalid", true));
+
+            var outputs = host.Execute(new[] { Row("Anna", "Berlin", "Germany"), Row("Ben", "Muenchen", "de"), Row("Gina", "Vienna", "Germany"), Row("Finn", "Berlin", "N/A") });
+
+            Assert.Equal(new[] { "Anna Berlin Germany True Berlin Germany Germany", "Ben Muenchen de True Munich Germany Germany" },
+                outputs["Standard Output"].Select(a => string.Join(" ", a)));
+            Assert.Equal(new[] { "Gina Vienna Germany False Vienna Germany Germany", "Finn Berlin N/A False Berlin N/A N/A" },
+                outputs["Invalid Output"].Select(a => string.Join(" ", a)));
         }
 
         [Fact]
