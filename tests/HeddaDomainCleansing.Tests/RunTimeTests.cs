@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 using static obravia.heddaDomainCleansing.Tests.CleansingServiceFixture;
 
@@ -98,16 +99,16 @@ namespace obravia.heddaDomainCleansing.Tests
         }
 
         [Fact]
-        public void RestRequestsCarryTheirHeadersAndBodyAndABlankUrlIsRefusedLocally()
+        public async Task RestRequestsCarryTheirHeadersAndBodyAndABlankUrlIsRefusedLocally()
         {
             Assert.Equal(HttpStatusCode.BadRequest, RESTService.SendRequestToREST(HttpMethod.Get, " ", null, null, null).StatusCode);
-            Assert.Equal(HttpStatusCode.BadRequest, RESTService.SendRequestToRESTAsync(null, _service.Url, null, null, null).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await RESTService.SendRequestToRESTAsync(null, _service.Url, null, null, null)).StatusCode);
 
             string url = RESTService.FormatUrl(_service.Url + "//") + "/Domain/11/Validate?run=test&threshold=80";
             var headers = new Dictionary<string, string> { { "api-key", ApiKey } };
-            HttpResponseMessage response = RESTService.SendRequestToRESTAsync(HttpMethod.Post, url, "[\"DE\"]", "token", headers).Result;
+            HttpResponseMessage response = await RESTService.SendRequestToRESTAsync(HttpMethod.Post, url, "[\"DE\"]", "token", headers);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("\"validatedValue\":\"Germany\"", response.Content.ReadAsStringAsync().Result);
+            Assert.Contains("\"validatedValue\":\"Germany\"", await response.Content.ReadAsStringAsync());
 
             Assert.Equal(HttpStatusCode.Unauthorized, RESTService.SendRequestToREST(HttpMethod.Post, url, "[\"DE\"]", "token", null).StatusCode);
         }
