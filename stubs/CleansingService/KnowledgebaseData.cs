@@ -52,7 +52,11 @@ namespace obravia.heddaDomainCleansing.CleansingService
             }
             if (member == null && threshold.HasValue)
             {
-                member = Members.OrderByDescending(a => Similarity(a, value)).FirstOrDefault(a => Similarity(a, value) >= threshold.Value);
+                member = Members.Select(a => (Member: a, Similarity: Similarity(a, value)))
+                    .Where(a => a.Similarity >= threshold.Value)
+                    .OrderByDescending(a => a.Similarity)
+                    .Select(a => a.Member)
+                    .FirstOrDefault();
             }
             if (member == null)
             {

@@ -60,9 +60,8 @@ namespace obravia.heddaDomainCleansing.CleansingService
                 {
                     return Results.NotFound();
                 }
-                List<DomainData> members = composite.IncludedDomainNames
-                    .Select(name => knowledgebases.First(kb => kb.Domains.Contains(composite)).Domains.First(a => a.Name == name))
-                    .ToList();
+                List<DomainData> knowledgebaseDomains = knowledgebases.First(kb => kb.Domains.Contains(composite)).Domains;
+                List<DomainData> members = composite.IncludedDomainNames.Select(name => knowledgebaseDomains.First(a => a.Name == name)).ToList();
                 if (body.CompositeDomainDataRows.Any(row => row.DomainValuePairs.Any(pair => members.All(a => a.DomainId != pair.DomainId))))
                 {
                     return Results.BadRequest($"A value is not for a member domain of {composite.Name}.");
@@ -79,9 +78,12 @@ namespace obravia.heddaDomainCleansing.CleansingService
         /// </summary>
         private static ServiceValidationCompleteCDModel ValidateRow(DomainData composite, List<DomainData> members, CompositeDomainDataRow row)
         {
-            List<(DomainData Domain, ServiceValidationModel Result)> results = row.DomainValuePairs
-                .Select(pair => members.First(a => a.DomainId == pair.DomainId))
-                .Zip(row.DomainValuePairs, (domain, pair) => (domain, domain.Validate(pair.Value, null)))
+            List<(DomainData Domain, DomainValuePair Pair, ServiceValidationModel Result)> results = row.DomainValuePairs
+                .Select(pair =>
+                {
+                    DomainData domain = members.First(a => a.DomainId == pair.DomainId);
+                    return (domain, pair, domain.Validate(pair.Value, null));
+                })
                 .ToList();
             List<string> notValid = results.Where(a => a.Result.ValidationStatusText != "Valid")
                 .Select(a => $"{a.Domain.Name} is {a.Result.ValidationStatusText}.")
@@ -100,9 +102,9 @@ namespace obravia.heddaDomainCleansing.CleansingService
                 OutputValue = string.Join(" ", results.Select(a => a.Result.ValidatedValue)),
                 Description = notValid.Count == 0 ? null : string.Join(" ", notValid),
                 IsValid = notValid.Count == 0,
-                InputColumnValidationResults = results.Zip(row.DomainValuePairs, (a, pair) => new ServiceValidationCDModel
+                InputColumnValidationResults = results.Select(a => new ServiceValidationCDModel
                 {
-                    InputValue = pair.Value,
+                    InputValue = a.Pair.Value,
                     OutputValue = a.Result.ValidatedValue,
                     Description = $"{a.Result.StatusText}, {a.Result.ValidationStatusText}",
                     IsValid = a.Result.ValidationStatusText == "Valid",
