@@ -1148,42 +1148,41 @@ namespace obravia.heddaDomainCleansing
                     // Check if it is new
                     if (StatusTextColumns.Contains(dtCol.ColumnName))
                     {
-                        // Each StatusText column overwrites the flag, so with several such columns
-                        // the last one in table order decides. The comparison ignores case.
+                        // Once any StatusText column of the row says new, the flag stays raised.
+                        // The comparison ignores case.
                         outputNewRow = !curNull
                             ? tableRow[dtCol].ToString().ToLower() == "new"
                                 ? true
-                                : false
-                            : false;
+                                : outputNewRow
+                            : outputNewRow;
                     }
 
                     // Check if validation status is error or invalid
                     if (ValidationStatusTextColumns.Contains(dtCol.ColumnName))
                     {
-                        // Error and invalid are matched without regard to case. A null status
-                        // clears both flags.
+                        // Error and invalid are matched without regard to case. A flag once raised
+                        // by any column of the row stays raised; a null status keeps both.
                         errorRow = !curNull
                             ? tableRow[dtCol].ToString().ToLower() == "error"
                                 ? true
-                                : false
-                            : false;
+                                : errorRow
+                            : errorRow;
                         invalidRow = !curNull
                             ? tableRow[dtCol].ToString().ToLower() == "invalid"
                                 ? true
-                                : false
-                            : false;
+                                : invalidRow
+                            : invalidRow;
                     }
 
                     if (IsValidColumns.Contains(dtCol.ColumnName))
                     {
-                        // An IsValid column is checked after the validation status text in the
-                        // same pass and overwrites invalidRow. Only an explicit false marks the
-                        // row invalid; null does not.
+                        // Any IsValid column that is false marks the row invalid, and a later true
+                        // or null one keeps that mark. Only an explicit false marks the row invalid.
                         invalidRow = !curNull
                             ? Convert.ToBoolean(tableRow[dtCol]) == false
                                 ? true
-                                : false
-                            : false;
+                                : invalidRow
+                            : invalidRow;
                     }
 
                     // Rows routed to another output are not written to the standard output
@@ -1205,12 +1204,13 @@ namespace obravia.heddaDomainCleansing
                     }
                     // A routed row needs the output present and its OutputTo property set. The
                     // presence flag follows the metadata and the OutputTo flag follows the
-                    // property value read in PreExecute.
+                    // property value read in PreExecute. A row that is both error and invalid goes
+                    // to the error output only, as its values do below.
                     if (_isErrorOutputPresent && _isOutputToError && errorRow)
                     {
                         _errorOutputBuffer.AddRow();
                     }
-                    if (_isInvalidOutputPresent && _isOutputToInvalid && invalidRow)
+                    else if (_isInvalidOutputPresent && _isOutputToInvalid && invalidRow)
                     {
                         _invalidOutputBuffer.AddRow();
                     }

@@ -64,18 +64,38 @@ namespace obravia.heddaDomainCleansing.Tests
         }
 
         [Fact]
+        public void ARowKeepsTheRouteOfAnyOfItsDomainsAndGoesToErrorOutputOnlyWhenAlsoInvalid()
+        {
+            var host = _service.NewHost("Country|Country||false;City|City||false",
+                "Country|StatusText|CountryStatus;Country|ValidationStatusText|CountryValidation;City|StatusText|CityStatus;City|ValidationStatusText|CityValidation",
+                ("OutputToError", true), ("OutputToInvalid", true), ("OutputToNew", true));
+
+            var outputs = host.Execute(new[]
+            {
+                Row("Anna", "Berlin", "Germany"), Row("Dario", "Zurich", ""), Row("Emma", "Paris", "Atlantis"), Row("Finn", "Berlin", "N/A"),
+                Row("Hugo", "N/A", "")
+            });
+
+            Assert.Equal(new[] { "Anna" }, Names(outputs["Standard Output"]));
+            Assert.Equal(new[] { "Dario", "Hugo" }, Names(outputs["Error Output"]));
+            Assert.Equal(new[] { "Finn" }, Names(outputs["Invalid Output"]));
+            Assert.Equal(new[] { "Dario", "Emma", "Finn", "Hugo" }, Names(outputs["New Output"]));
+        }
+
+        [Fact]
         public void CompositeRowsFillTheCompositeAndMemberColumnsAndUnlistedCombinationsAreInvalid()
         {
             var host = _service.NewHost(
                 "City|City|Address|true;Country|Country|Address|true",
-                "Address|IsValid|AddressValid;Address|OutputValue|Address;Country|OutputValue|CountryClean",
+                "Address|IsValid|AddressValid;Address|OutputValue|Address;Country|OutputValue|CountryClean;City|IsValid|CityValid",
                 ("BatchSize", 2), ("OutputToInvalid", true));
 
             var outputs = host.Execute(new[] { Row("Anna", "Berlin", "Germany"), Row("Ben", "Muenchen", "de"), Row("Gina", "Vienna", "Germany"), Row("Finn", "Berlin", "N/A") });
 
-            Assert.Equal(new[] { "Anna Berlin Germany True Berlin Germany Germany", "Ben Muenchen de True Munich Germany Germany" },
+            Assert.Equal(new[] { "Anna Berlin Germany True Berlin Germany Germany True", "Ben Muenchen de True Munich Germany Germany True" },
                 outputs["Standard Output"].Select(a => string.Join(" ", a)));
-            Assert.Equal(new[] { "Gina Vienna Germany False Vienna Germany Germany", "Finn Berlin N/A False Berlin N/A N/A" },
+            // The member's IsValid true, later in the row, keeps the composite's false.
+            Assert.Equal(new[] { "Gina Vienna Germany False Vienna Germany Germany True", "Finn Berlin N/A False Berlin N/A N/A True" },
                 outputs["Invalid Output"].Select(a => string.Join(" ", a)));
         }
 
