@@ -1366,9 +1366,10 @@ namespace obravia.heddaDomainCleansing
                     i++;
                 }
 
-                // Waits for this composite domain's HTTP calls before the next composite domain
-                // starts. The result writing is awaited separately through outputTasks.
-                var messages = await Task.WhenAll(tasks.ToArray());
+                // Waits for this composite domain's HTTP calls, through their continuations, before
+                // the next composite domain starts. A failed call is reported by its continuation,
+                // which the wait does not cut short.
+                await Task.WhenAll(outputTasks.ToArray());
             }
 
             // The continuation passed here is an async lambda, so outputTasks holds the outer
@@ -1451,9 +1452,9 @@ namespace obravia.heddaDomainCleansing
                     rowIndex = endIndex + 1;
                     i++;
                 }
-                // Only the HTTP tasks are awaited per domain. The continuations that fill the
-                // table are awaited once, at the end.
-                var messages = await Task.WhenAll(tasks.ToArray());
+                // The HTTP tasks are awaited per domain through the continuations that fill the
+                // table, so a failed call is reported by its continuation before the wait ends.
+                await Task.WhenAll(outputTasks.ToArray());
             }
 
             await Task.WhenAll(outputTasks.ToArray());
