@@ -38,7 +38,7 @@ namespace obravia.heddaDomainCleansing.CleansingService
         #region Rules
 
         /// <summary>
-        /// Judges one value. A threshold of null corrects by synonym only, never by similarity.
+        /// Judges one value. A threshold of null or 0 is none set: it corrects by synonym only, never by similarity.
         /// </summary>
         public ServiceValidationModel Validate(string value, int? threshold)
         {
@@ -50,7 +50,7 @@ namespace obravia.heddaDomainCleansing.CleansingService
                 status = "Corrected";
                 member = Synonyms.Where(a => Same(a.Key, value)).Select(a => a.Value).FirstOrDefault();
             }
-            if (member == null && threshold.HasValue)
+            if (member == null && threshold > 0)
             {
                 member = Members.Select(a => (Member: a, Similarity: Similarity(a, value)))
                     .Where(a => a.Similarity >= threshold.Value)

@@ -44,6 +44,17 @@ namespace obravia.heddaDomainCleansing.Tests
         }
 
         [Fact]
+        public void WithoutAThresholdUnknownAndBlankValuesStayNewWhileASynonymIsCorrected()
+        {
+            var host = _service.NewHost("Country|Country||false", "Country|ValidatedValue|CountryClean;Country|StatusText|CountryStatus", ("Threshold", null));
+
+            var standard = host.Execute(new[] { Row("Carla", "Vienna", "Germny"), Row("Dario", "Zurich", ""), Row("Ben", "Muenchen", "DE") })["Standard Output"];
+
+            Assert.Equal(new[] { "Carla Vienna Germny Germny New", "Dario Zurich   New", "Ben Muenchen DE Germany Corrected" },
+                standard.Select(a => string.Join(" ", a)));
+        }
+
+        [Fact]
         public void RowsAreRoutedByTheirResultWhereThatOutputIsOn()
         {
             const string columns = "Country|ValidatedValue|CountryClean;Country|StatusText|CountryStatus;Country|ValidationStatusText|CountryValidation";
