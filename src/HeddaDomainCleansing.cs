@@ -1268,7 +1268,6 @@ namespace obravia.heddaDomainCleansing
                 var cdRowInnerValuePairs = cdMapping.CdValidatedValues.CompositeDomainDataRows.First().DomainValuePairs;
                 var innerDomains = MappedDomains.Where(a => cdRowInnerValuePairs.Select(b => b.DomainId).Contains(a.Key)).ToList();
                 var CompositeDomainInnerDomainsOutputColumns = OutputColumns.Where(a => innerDomains.Select(b => b.Value).Contains(a.Domain)).ToList();
-                var tasks = new List<Task<HttpResponseMessage>>();
                 int i = 1;
                 while (i <= loopCount)
                 {
@@ -1354,8 +1353,6 @@ namespace obravia.heddaDomainCleansing
                                 this.InternalFireError((ex.InnerException ?? ex).Message);
                             }
                         }));
-
-                        tasks.Add(task);
                     }
                     catch (Exception ex)
                     {
@@ -1385,7 +1382,6 @@ namespace obravia.heddaDomainCleansing
             foreach (var usualDomain in usualDomainValues)
             {
                 var domainOutputColumns = OutputColumns.Where(a => a.Domain == usualDomain.Key).ToList();
-                var tasks = new List<Task<HttpResponseMessage>>();
                 int rowIndex = 0;
                 int i = 1;
                 while (i <= loopCount)
@@ -1439,8 +1435,6 @@ namespace obravia.heddaDomainCleansing
                                 this.InternalFireError(ex.InnerException.Message);
                             }
                         }));
-
-                        tasks.Add(task);
                     }
                     catch (Exception ex)
                     {
