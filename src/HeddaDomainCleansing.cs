@@ -588,6 +588,7 @@ namespace obravia.heddaDomainCleansing
                 }
                 catch (Exception ex)
                 {
+                    this.InternalFireError(ex.Message);
                 }
             }
 
@@ -820,20 +821,20 @@ namespace obravia.heddaDomainCleansing
                     ProcessInput_startValidationAsync(); // Process remaining table rows before ending execution
 
                     // Tell the execution engine we are done processing
-                    _standardOutputBuffer.SetEndOfRowset();
-                    // Only outputs that exist in the metadata got a buffer in PrimeOutput, so end
-                    // of rowset is signalled only for those.
+                    _standardOutputBuffer?.SetEndOfRowset();
+                    // Only outputs that exist in the metadata and are attached downstream got a
+                    // buffer in PrimeOutput, so end of rowset is signalled only for those.
                     if (_isErrorOutputPresent)
                     {
-                        _errorOutputBuffer.SetEndOfRowset();
+                        _errorOutputBuffer?.SetEndOfRowset();
                     }
                     if (_isInvalidOutputPresent)
                     {
-                        _invalidOutputBuffer.SetEndOfRowset();
+                        _invalidOutputBuffer?.SetEndOfRowset();
                     }
                     if (_isNewOutputPresent)
                     {
-                        _newOutputBuffer.SetEndOfRowset();
+                        _newOutputBuffer?.SetEndOfRowset();
                     }
                 }
 
@@ -841,6 +842,10 @@ namespace obravia.heddaDomainCleansing
             }
             catch (Exception ex)
             {
+                // The failure is reported and handed on, so the engine fails the data flow instead
+                // of waiting for an end of rowset.
+                this.InternalFireError((ex.InnerException ?? ex).Message);
+                throw;
             }
         }
 
@@ -1200,7 +1205,7 @@ namespace obravia.heddaDomainCleansing
                     // Add new row to buffers
                     if (outputRow)
                     {
-                        _standardOutputBuffer.AddRow();
+                        _standardOutputBuffer?.AddRow();
                     }
                     // A routed row needs the output present and its OutputTo property set. The
                     // presence flag follows the metadata and the OutputTo flag follows the
@@ -1208,20 +1213,21 @@ namespace obravia.heddaDomainCleansing
                     // to the error output only, as its values do below.
                     if (_isErrorOutputPresent && _isOutputToError && errorRow)
                     {
-                        _errorOutputBuffer.AddRow();
+                        _errorOutputBuffer?.AddRow();
                     }
                     else if (_isInvalidOutputPresent && _isOutputToInvalid && invalidRow)
                     {
-                        _invalidOutputBuffer.AddRow();
+                        _invalidOutputBuffer?.AddRow();
                     }
                     if (_isNewOutputPresent && _isOutputToNew && outputNewRow)
                     {
-                        _newOutputBuffer.AddRow();
+                        _newOutputBuffer?.AddRow();
                     }
 
-                    // The table column index is used directly as the buffer column index for every
-                    // output, so the standard, error, invalid and new outputs must all keep the
-                    // table's column order.
+                    // Column colIdx of every output matches the table column of that index, so the
+                    // standard, error, invalid and new outputs must all keep the table's column
+                    // order. Its place in each output's buffer comes from the lineage lookup in
+                    // PreExecute.
                     for (int colIdx = 0; colIdx < data.Columns.Count; colIdx++)
                     {
                         DataColumn dtCol = data.Columns[colIdx];
@@ -1229,22 +1235,22 @@ namespace obravia.heddaDomainCleansing
                         if (outputRow)
                         {
                             // Add the value to the stardard output columns
-                            AddValueToBuffer(_standardOutputBuffer, colIdx, tableRow[dtCol]);
+                            AddValueToBuffer(_standardOutputBuffer, standardOutputColumnBufferIndexes[colIdx], tableRow[dtCol]);
                         }
 
                         // Check if the same invalid error row should be written to the error/invalid/new buffer
                         if (_isErrorOutputPresent && _isOutputToError && errorRow)
                         {
-                            AddValueToBuffer(_errorOutputBuffer, colIdx, tableRow[dtCol]);
+                            AddValueToBuffer(_errorOutputBuffer, errorOutputColumnBufferIndexes[colIdx], tableRow[dtCol]);
                         }
                         else if (_isInvalidOutputPresent && _isOutputToInvalid && invalidRow)
                         {
-                            AddValueToBuffer(_invalidOutputBuffer, colIdx, tableRow[dtCol]);
+                            AddValueToBuffer(_invalidOutputBuffer, invalidOutputColumnBufferIndexes[colIdx], tableRow[dtCol]);
                         }
 
                         if (_isNewOutputPresent && _isOutputToNew && outputNewRow)
                         {
-                            AddValueToBuffer(_newOutputBuffer, colIdx, tableRow[dtCol]);
+                            AddValueToBuffer(_newOutputBuffer, newOutputColumnBufferIndexes[colIdx], tableRow[dtCol]);
                         }
                     }
 
@@ -1264,8 +1270,8 @@ namespace obravia.heddaDomainCleansing
                 var CompositeDomainOutputColumns = OutputColumns.Where(a => a.Domain == cdMapping.CDName).ToList();
                 // The inner domain order is taken from the first row's pairs. Each result's
                 // InputColumnValidationResults are indexed by this order, so every row must add
-                // its pairs in the same column order.
-                var cdRowInnerValuePairs = cdMapping.CdValidatedValues.CompositeDomainDataRows.First().DomainValuePairs;
+                // its pairs in the same column order. With no rows there are no pairs and no batch.
+                var cdRowInnerValuePairs = cdMapping.CdValidatedValues.CompositeDomainDataRows.FirstOrDefault()?.DomainValuePairs ?? new List<DomainValuePair>();
                 var innerDomains = MappedDomains.Where(a => cdRowInnerValuePairs.Select(b => b.DomainId).Contains(a.Key)).ToList();
                 var CompositeDomainInnerDomainsOutputColumns = OutputColumns.Where(a => innerDomains.Select(b => b.Value).Contains(a.Domain)).ToList();
                 int i = 1;
@@ -1352,12 +1358,12 @@ namespace obravia.heddaDomainCleansing
                                 errorText = (ex.InnerException ?? ex).Message;
                                 this.InternalFireError((ex.InnerException ?? ex).Message);
                             }
-                        }));
+                        }).Unwrap());
                     }
                     catch (Exception ex)
                     {
-                        errorText = ex.InnerException.Message;
-                        this.InternalFireError(ex.InnerException.Message);
+                        errorText = (ex.InnerException ?? ex).Message;
+                        this.InternalFireError((ex.InnerException ?? ex).Message);
                     }
 
                     i++;
@@ -1369,8 +1375,8 @@ namespace obravia.heddaDomainCleansing
                 await Task.WhenAll(outputTasks.ToArray());
             }
 
-            // The continuation passed here is an async lambda, so outputTasks holds the outer
-            // tasks created by ContinueWith.
+            // The continuation passed here is an async lambda, so its task is unwrapped and
+            // outputTasks holds tasks that end once the results are written.
             await Task.WhenAll(outputTasks.ToArray());
         }
 
@@ -1431,15 +1437,15 @@ namespace obravia.heddaDomainCleansing
                             }
                             catch (Exception ex)
                             {
-                                errorText = ex.InnerException.Message;
-                                this.InternalFireError(ex.InnerException.Message);
+                                errorText = (ex.InnerException ?? ex).Message;
+                                this.InternalFireError((ex.InnerException ?? ex).Message);
                             }
                         }));
                     }
                     catch (Exception ex)
                     {
-                        errorText = ex.InnerException.Message;
-                        this.InternalFireError(ex.InnerException.Message);
+                        errorText = (ex.InnerException ?? ex).Message;
+                        this.InternalFireError((ex.InnerException ?? ex).Message);
                     }
 
                     // Increase row counter
@@ -1686,7 +1692,8 @@ namespace obravia.heddaDomainCleansing
             }
             else
             {
-                _additionalColumnCount = _mappedOutputColumns.Length;
+                // ReinitializeMetaData adds one column per alias, so entries sharing one count once.
+                _additionalColumnCount = _mappedOutputColumns.Select(a => a.Split('|')[2]).Distinct().Count();
                 return _additionalColumnCount;
             }
         }
@@ -1884,7 +1891,11 @@ namespace obravia.heddaDomainCleansing
         private static void AddValueToBuffer(PipelineBuffer outputBuffer, int outputBufferIndex, object value)
         {
             // An empty string is written as NULL, just like a null value, so the buffer never
-            // receives "".
+            // receives "". An output with no path downstream has no buffer and takes nothing.
+            if (null == outputBuffer)
+            {
+                return;
+            }
             if (null == value || string.IsNullOrEmpty(value.ToString()))
             {
                 outputBuffer.SetNull(outputBufferIndex);
@@ -2209,7 +2220,7 @@ namespace obravia.heddaDomainCleansing
         private Task<HttpResponseMessage> GetServiceBatchValidationResultAsync(string SeviceURL, string APIKey, int DomainId, string[] Values, string Run, int Threshold)
         {
             // Call the rest service
-            var Link = $"{SeviceURL}/Domain/{DomainId}/Validate?run={Run}&threshold={Threshold}";
+            var Link = $"{SeviceURL}/Domain/{DomainId}/Validate?run={System.Net.WebUtility.UrlEncode(Run)}&threshold={Threshold}";
             Dictionary<string, string> headers = GetRestHeaders(APIKey);
 
             // The payload is a JSON array of strings, one per row, in table-row order. Results are

@@ -81,9 +81,10 @@ namespace SsisStandIn
 
         /// <summary>
         /// Runs a new instance of the component on the designed metadata, with the upstream rows in the
-        /// order of the input's virtual columns. Gives each output's rows by output name.
+        /// order of the input's virtual columns. Gives each attached output's rows by output name; the
+        /// outputs named as unattached have no path downstream and get no buffer.
         /// </summary>
-        public Dictionary<string, List<object[]>> Execute(IEnumerable<object[]> rows)
+        public Dictionary<string, List<object[]>> Execute(IEnumerable<object[]> rows, params string[] unattachedOutputs)
         {
             PipelineComponent component = (PipelineComponent)Activator.CreateInstance(Component.GetType());
             component.ComponentMetaData = MetaData;
@@ -97,13 +98,20 @@ namespace SsisStandIn
             }
             component.PreExecute();
 
-            List<IDTSOutput100> outputs = MetaData.OutputCollection.Cast<IDTSOutput100>().ToList();
+            List<IDTSOutput100> outputs = MetaData.OutputCollection.Cast<IDTSOutput100>().Where(a => !unattachedOutputs.Contains(a.Name)).ToList();
             PipelineBuffer[] buffers = outputs.Select(a => new PipelineBuffer(a.OutputColumnCollection.Count)).ToArray();
             component.PrimeOutput(outputs.Count, outputs.Select(a => a.ID).ToArray(), buffers);
 
             int inputColumnCount = Input.GetVirtualInput().VirtualInputColumnCollection.Count;
             component.ProcessInput(Input.ID, new PipelineBuffer(inputColumnCount, rows));
             component.ProcessInput(Input.ID, new PipelineBuffer(inputColumnCount, null, true));
+
+            // The engine waits until every primed output has its end of rowset.
+            IDTSOutput100 waiting = outputs.Where((output, i) => !buffers[i].EndOfRowset).FirstOrDefault();
+            if (waiting != null)
+            {
+                throw new InvalidOperationException($"The data flow would wait forever: {MetaData.Name} ended no rowset on {waiting.Name}.");
+            }
 
             return outputs.Select((output, i) => (output.Name, buffers[i].Rows)).ToDictionary(a => a.Name, a => a.Rows);
         }

@@ -94,6 +94,16 @@ namespace obravia.heddaDomainCleansing.Tests
         }
 
         [Fact]
+        public void AnOutputWithNoPathDownstreamGetsNoRowsWhileTheOthersGetTheirsAndEnd()
+        {
+            var host = _service.NewHost("Country|Country||false", "Country|ValidatedValue|CountryClean;Country|ValidationStatusText|CountryValidation", ("OutputToError", true));
+            var rows = new[] { Row("Anna", "Berlin", "Germany"), Row("Dario", "Zurich", "") };
+
+            Assert.Equal(new[] { "Anna" }, Names(host.Execute(rows, "Error Output")["Standard Output"]));
+            Assert.Equal(new[] { "Dario" }, Names(host.Execute(rows, "Standard Output")["Error Output"]));
+        }
+
+        [Fact]
         public void CompositeRowsFillTheCompositeAndMemberColumnsAndUnlistedCombinationsAreInvalid()
         {
             var host = _service.NewHost(
@@ -108,6 +118,9 @@ namespace obravia.heddaDomainCleansing.Tests
             // The member's IsValid true, later in the row, keeps the composite's false.
             Assert.Equal(new[] { "Gina Vienna Germany False Vienna Germany Germany True", "Finn Berlin N/A False Berlin N/A N/A True" },
                 outputs["Invalid Output"].Select(a => string.Join(" ", a)));
+
+            // With no rows there is no first row to give the members' order, and the outputs still end.
+            Assert.Empty(host.Execute(new object[0][])["Invalid Output"]);
         }
 
         [Fact]
