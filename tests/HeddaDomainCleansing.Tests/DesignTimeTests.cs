@@ -8,7 +8,7 @@ using Xunit;
 namespace obravia.heddaDomainCleansing.Tests
 {
     /// <summary>
-    /// Design time, as the package designer drives the component: J1, J2, J3 and J8.
+    /// Design time, as the package designer drives the component.
     /// </summary>
     public class DesignTimeTests
     {

@@ -10,7 +10,7 @@ using static obravia.heddaDomainCleansing.Tests.CleansingServiceFixture;
 namespace obravia.heddaDomainCleansing.Tests
 {
     /// <summary>
-    /// Run time against the service replacement: J4, J5, J6, J7 and J9.
+    /// Run time against the service replacement.
     /// </summary>
     [Collection("Service")]
     public class RunTimeTests
