@@ -638,7 +638,6 @@ namespace obravia.heddaDomainCleansing
             _additionalColumnCount = GetAdditionalOutputColumnCount();
 
             IDTSInput100 input = ComponentMetaData.InputCollection[0];
-            IDTSInputColumnCollection100 inputColumns = input.InputColumnCollection;
             inputColumnBufferIndexes = new int[input.InputColumnCollection.Count];
             for (int x = 0; x < input.InputColumnCollection.Count; x++)
             {
@@ -646,7 +645,6 @@ namespace obravia.heddaDomainCleansing
             }
 
             IDTSOutput100 sOutput = ComponentMetaData.OutputCollection[0];
-            IDTSOutputColumnCollection100 sOutputColumns = sOutput.OutputColumnCollection;
             standardOutputColumnBufferIndexes = new int[sOutput.OutputColumnCollection.Count];
             for (int x = 0; x < sOutput.OutputColumnCollection.Count; x++)
             {
@@ -659,32 +657,29 @@ namespace obravia.heddaDomainCleansing
 
             if (_isErrorOutputPresent)
             {
-                IDTSOutput100 input2 = ComponentMetaData.OutputCollection["Error Output"];
-                IDTSOutputColumnCollection100 inputColumns2 = input2.OutputColumnCollection;
-                errorOutputColumnBufferIndexes = new int[input2.OutputColumnCollection.Count];
-                for (int x = 0; x < input2.OutputColumnCollection.Count; x++)
+                IDTSOutput100 errorOutput = ComponentMetaData.OutputCollection["Error Output"];
+                errorOutputColumnBufferIndexes = new int[errorOutput.OutputColumnCollection.Count];
+                for (int x = 0; x < errorOutput.OutputColumnCollection.Count; x++)
                 {
-                    errorOutputColumnBufferIndexes[x] = this.BufferManager.FindColumnByLineageID(input2.Buffer, input2.OutputColumnCollection[x].LineageID);
+                    errorOutputColumnBufferIndexes[x] = this.BufferManager.FindColumnByLineageID(errorOutput.Buffer, errorOutput.OutputColumnCollection[x].LineageID);
                 }
             }
             if (_isInvalidOutputPresent)
             {
-                IDTSOutput100 input2 = ComponentMetaData.OutputCollection["Invalid Output"];
-                IDTSOutputColumnCollection100 inputColumns2 = input2.OutputColumnCollection;
-                invalidOutputColumnBufferIndexes = new int[input2.OutputColumnCollection.Count];
-                for (int x = 0; x < input2.OutputColumnCollection.Count; x++)
+                IDTSOutput100 invalidOutput = ComponentMetaData.OutputCollection["Invalid Output"];
+                invalidOutputColumnBufferIndexes = new int[invalidOutput.OutputColumnCollection.Count];
+                for (int x = 0; x < invalidOutput.OutputColumnCollection.Count; x++)
                 {
-                    invalidOutputColumnBufferIndexes[x] = this.BufferManager.FindColumnByLineageID(input2.Buffer, input2.OutputColumnCollection[x].LineageID);
+                    invalidOutputColumnBufferIndexes[x] = this.BufferManager.FindColumnByLineageID(invalidOutput.Buffer, invalidOutput.OutputColumnCollection[x].LineageID);
                 }
             }
             if (_isNewOutputPresent)
             {
-                IDTSOutput100 input2 = ComponentMetaData.OutputCollection["New Output"];
-                IDTSOutputColumnCollection100 inputColumns2 = input2.OutputColumnCollection;
-                newOutputColumnBufferIndexes = new int[input2.OutputColumnCollection.Count];
-                for (int x = 0; x < input2.OutputColumnCollection.Count; x++)
+                IDTSOutput100 newOutput = ComponentMetaData.OutputCollection["New Output"];
+                newOutputColumnBufferIndexes = new int[newOutput.OutputColumnCollection.Count];
+                for (int x = 0; x < newOutput.OutputColumnCollection.Count; x++)
                 {
-                    newOutputColumnBufferIndexes[x] = this.BufferManager.FindColumnByLineageID(input2.Buffer, input2.OutputColumnCollection[x].LineageID);
+                    newOutputColumnBufferIndexes[x] = this.BufferManager.FindColumnByLineageID(newOutput.Buffer, newOutput.OutputColumnCollection[x].LineageID);
                 }
             }
 
