@@ -344,7 +344,7 @@ namespace obravia.heddaDomainCleansing
                             // picks the type, and the third becomes the column name.
                             var columnOutput = item.Split('|')[1];
                             var currentOutputAlias = item.Split('|')[2];
-                            var ColumnAlreadyExists = Enumerable.Cast<IDTSExternalMetadataColumn100>(outputMain.ExternalMetadataColumnCollection)
+                            var ColumnAlreadyExists = outputMain.ExternalMetadataColumnCollection.Cast<IDTSExternalMetadataColumn100>()
                                                         .Where(a => a.Name == currentOutputAlias)
                                                         .Select(a => a.Name).Count();
                             // Only one column per alias. A second entry with the same alias, or an
@@ -854,7 +854,7 @@ namespace obravia.heddaDomainCleansing
             var MappedDomains = new Dictionary<int, string>();
             var rowCount = tmpBufferTable.Rows.Count;
             var usualDomainValues = new Dictionary<string, string[]>();
-            var compositeDomainValues = new List<obravia.heddaDomainCleansing.Models.CompositeDomainMapping>();
+            var compositeDomainValues = new List<CompositeDomainMapping>();
 
             FillValueDictionaries(MappedDomains, rowCount, ref compositeDomainValues, ref usualDomainValues);
             BuildValuesForDomain(compositeDomainValues, MappedDomains, usualDomainValues);
@@ -884,7 +884,7 @@ namespace obravia.heddaDomainCleansing
             FillOutputBuffer();
         }
 
-        private void FillValueDictionaries(Dictionary<int, string> mappedDomains, int rowCount, ref List<obravia.heddaDomainCleansing.Models.CompositeDomainMapping> compositeDomainValues, ref Dictionary<string, string[]> usualDomainValues)
+        private void FillValueDictionaries(Dictionary<int, string> mappedDomains, int rowCount, ref List<CompositeDomainMapping> compositeDomainValues, ref Dictionary<string, string[]> usualDomainValues)
         {
             foreach(MappingDataModel item in InputMappedColumns)
             {
@@ -931,7 +931,7 @@ namespace obravia.heddaDomainCleansing
                     // It holds one row slot per table row.
                     if (compositeDomainValues.FirstOrDefault(cdV => cdV.CDName == item.CompositeDomain) == null)
                     {
-                        var tempCDM = new obravia.heddaDomainCleansing.Models.CompositeDomainMapping();
+                        var tempCDM = new CompositeDomainMapping();
                         tempCDM.CDName = item.CompositeDomain;
                         tempCDM.CdValidatedValues = new CompositeDomainValidateValues();
                         tempCDM.CdValidatedValues.CompositeDomainDataRows = new CompositeDomainDataRow[rowCount];
@@ -1136,13 +1136,13 @@ namespace obravia.heddaDomainCleansing
                 // Check for error, new or invalid results
                 foreach (DataColumn dtCol in data.Columns)
                 {
-                    var curNull = tableRow[dtCol] == DBNull.Value ? true : false;
+                    var curNull = tableRow[dtCol] == DBNull.Value;
                     // sameValue stays true only while every result column seen so far is null. The
                     // first non-null result column flips it to false for good.
                     if (sameValue && OutputColumnNames.Contains(dtCol.ColumnName))
                     {
                         // The row is only written if at least one output column holds a value
-                        sameValue = curNull ? true : false;
+                        sameValue = curNull;
                     }
 
                     // Check if it is new
@@ -1512,7 +1512,7 @@ namespace obravia.heddaDomainCleansing
             }
         }
 
-        private void BuildValuesForDomain(List<obravia.heddaDomainCleansing.Models.CompositeDomainMapping> compositeDomainValues, Dictionary<int, string> mappedDomains, Dictionary<string, string[]> usualDomainValues)
+        private void BuildValuesForDomain(List<CompositeDomainMapping> compositeDomainValues, Dictionary<int, string> mappedDomains, Dictionary<string, string[]> usualDomainValues)
         {
             foreach (DataRow tableRow in tmpBufferTable.Rows)
             {
@@ -2080,7 +2080,7 @@ namespace obravia.heddaDomainCleansing
 
         public static bool DoesInputColumDataTypesAreValid(IDTSVirtualInput100 virtualInput)
         {
-            return Enumerable.Cast<IDTSVirtualInputColumn100>(virtualInput.VirtualInputColumnCollection).All(vCol =>
+            return virtualInput.VirtualInputColumnCollection.Cast<IDTSVirtualInputColumn100>().All(vCol =>
                 vCol.DataType != DataType.DT_IMAGE &&
                 vCol.DataType != DataType.DT_BYTES &&
                 vCol.DataType != DataType.DT_NTEXT &&
@@ -2116,7 +2116,7 @@ namespace obravia.heddaDomainCleansing
             IDTSExternalMetadataColumnCollection100 externalMetaData = output.ExternalMetadataColumnCollection;
             // Each output column must point to an external column with the same type, precision,
             // length and scale.
-            return Enumerable.Cast<IDTSOutputColumn100>(output.OutputColumnCollection)
+            return output.OutputColumnCollection.Cast<IDTSOutputColumn100>()
                .All(column => DoesColumnMetaDataMatch(column, externalMetaData.GetObjectByID(column.ExternalMetadataColumnID)));
         }
 

@@ -25,11 +25,9 @@ namespace obravia.heddaDomainCleansing
             // after disposal.
             using (HttpClient httpClient = BuildHttpClient())
             {
-                var apiUri = $"{url}";
-
                 var request = new HttpRequestMessage()
                 {
-                    RequestUri = new Uri(apiUri),
+                    RequestUri = new Uri(url),
                     Method = method,
                 };
 
@@ -71,12 +69,9 @@ namespace obravia.heddaDomainCleansing
 
             using (HttpClient httpClient = BuildHttpClient())
             {
-                var apiUri = $"{url}";
-
-
                 var request = new HttpRequestMessage()
                 {
-                    RequestUri = new Uri(apiUri),
+                    RequestUri = new Uri(url),
                     Method = method,
                 };
 
