@@ -294,7 +294,7 @@ namespace obravia.heddaDomainCleansing
                     newOutput.IsSorted = false;
                 }
 
-                // Add an output column with the same data type and atributtes for each input column
+                // Add an output column with the same data type and attributes for each input column
                 try
                 {
                     // Pass-through columns are added first and in input order, on every output.
@@ -1229,7 +1229,7 @@ namespace obravia.heddaDomainCleansing
 
                         if (outputRow)
                         {
-                            // Add the value to the stardard output columns
+                            // Add the value to the standard output columns
                             AddValueToBuffer(_standardOutputBuffer, standardOutputColumnBufferIndexes[colIdx], tableRow[dtCol]);
                         }
 
@@ -1677,8 +1677,8 @@ namespace obravia.heddaDomainCleansing
 
         private int GetAdditionalOutputColumnCount()
         {
-            // This local shadows the field. The caller assigns the return value to the field.
-            int _additionalColumnCount = 0;
+            // The caller assigns the return value to the field.
+            int additionalColumnCount = 0;
             CalculateMappedData();
 
             if (_mappedOutputColumns == null)
@@ -1688,8 +1688,8 @@ namespace obravia.heddaDomainCleansing
             else
             {
                 // ReinitializeMetaData adds one column per alias, so entries sharing one count once.
-                _additionalColumnCount = _mappedOutputColumns.Select(a => a.Split('|')[2]).Distinct().Count();
-                return _additionalColumnCount;
+                additionalColumnCount = _mappedOutputColumns.Select(a => a.Split('|')[2]).Distinct().Count();
+                return additionalColumnCount;
             }
         }
 
@@ -2150,12 +2150,12 @@ namespace obravia.heddaDomainCleansing
 
         #region Service Integration
 
-        private static async Task<int> GetServiceKnowledgebaseId(string SeviceURL, string APIKey, string KnowledgebaseName)
+        private static async Task<int> GetServiceKnowledgebaseId(string ServiceURL, string APIKey, string KnowledgebaseName)
         {
             var knowledgebaseId = -1;
             // The knowledge base is looked up by name. The result is -1 when the response is not
             // 200 and -2 when the request throws.
-            var Link = $"{SeviceURL}/Knowledgebase/{KnowledgebaseName}";
+            var Link = $"{ServiceURL}/Knowledgebase/{KnowledgebaseName}";
             Dictionary<string, string> headers = new Dictionary<string, string>
         {
             { "api-key", APIKey}
@@ -2183,12 +2183,12 @@ namespace obravia.heddaDomainCleansing
             return knowledgebaseId;
         }
 
-        private static async Task<int> GetServiceDomainId(string SeviceURL, string APIKey, int KnowledgebaseId, string DomainName)
+        private static async Task<int> GetServiceDomainId(string ServiceURL, string APIKey, int KnowledgebaseId, string DomainName)
         {
             var domainId = -1;
             // The domain is looked up by knowledge base id and domain name. The result uses the
             // same -1 and -2 codes as the knowledge base lookup.
-            var Link = $"{SeviceURL}/KnowledgeBase/{KnowledgebaseId}/Domain/{DomainName}";
+            var Link = $"{ServiceURL}/KnowledgeBase/{KnowledgebaseId}/Domain/{DomainName}";
             Dictionary<string, string> headers = new Dictionary<string, string>()
         {
             { "api-key", APIKey}
@@ -2212,10 +2212,10 @@ namespace obravia.heddaDomainCleansing
             return domainId;
         }
 
-        private Task<HttpResponseMessage> GetServiceBatchValidationResultAsync(string SeviceURL, string APIKey, int DomainId, string[] Values, string Run, int Threshold)
+        private Task<HttpResponseMessage> GetServiceBatchValidationResultAsync(string ServiceURL, string APIKey, int DomainId, string[] Values, string Run, int Threshold)
         {
             // Call the rest service
-            var Link = $"{SeviceURL}/Domain/{DomainId}/Validate?run={System.Net.WebUtility.UrlEncode(Run)}&threshold={Threshold}";
+            var Link = $"{ServiceURL}/Domain/{DomainId}/Validate?run={System.Net.WebUtility.UrlEncode(Run)}&threshold={Threshold}";
             Dictionary<string, string> headers = GetRestHeaders(APIKey);
 
             // The payload is a JSON array of strings, one per row, in table-row order. Results are
@@ -2226,10 +2226,10 @@ namespace obravia.heddaDomainCleansing
             return response;
         }
 
-        private Task<HttpResponseMessage> GetServiceBatchValidationCDResultAsync(string SeviceURL, string APIKey, int compositeDomainId, CompositeDomainValidateValues Values)
+        private Task<HttpResponseMessage> GetServiceBatchValidationCDResultAsync(string ServiceURL, string APIKey, int compositeDomainId, CompositeDomainValidateValues Values)
         {
             // Call the rest service
-            var Link = $"{SeviceURL}/CompositeDomain/{compositeDomainId}/Validate";
+            var Link = $"{ServiceURL}/CompositeDomain/{compositeDomainId}/Validate";
             Dictionary<string, string> headers = GetRestHeaders(APIKey);
 
             // The id passed in the URL overwrites any id already set on the payload, so the URL
